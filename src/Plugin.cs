@@ -1,0 +1,9 @@
+namespace MoreMonsters
+{
+    internal enum Motion
+    {
+        Hop,
+        Waddle,
+        Hover,
+    }
+}
