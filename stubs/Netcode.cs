@@ -14,12 +14,12 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Temp, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableFragmentedSequenced }
 
     public sealed class FastBufferWriter(int size, Allocator allocator) : IDisposable
     {

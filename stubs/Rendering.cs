@@ -11,7 +11,7 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp }
     public enum TextureFormat { RGBA32 = 4 }
     public enum SkinQuality { Auto = 0, Bone4 = 4 }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullCompletely = 2 }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     public sealed class Mesh : Object
     {
@@ -37,9 +37,6 @@ namespace UnityEngine
     {
         byte[] pixels = new byte[width * height * 4];
 
-        public int width { get; } = width;
-        public int height { get; } = height;
-        public TextureFormat format { get; } = format;
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
 

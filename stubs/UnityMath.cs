@@ -36,7 +36,6 @@ public struct Vector3(float x, float y, float z)
     public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-    public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
 }
 
 public struct Vector4(float x, float y, float z, float w)

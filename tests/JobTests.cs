@@ -226,7 +226,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Marks_AsJoinerAnEnemyGetsItsLookOnArrivalAndIsGivenUpAfter10Seconds()
+    public void Marks_AsJoinerAnEnemyGetsItsLookWhenItArrivesAndIsGivenUpAfter10Seconds()
     {
         var host = World.JoinOtherHost();
         try
@@ -242,9 +242,10 @@ public class JobTests
             Enemy Arrived(ulong id) => World.Until(() => World.Net.SpawnManager.SpawnedObjects.ContainsKey(id))
                 ? World.Net.SpawnManager.SpawnedObjects[id].GetComponent<Enemy>() : null;
 
-            var id = HostSpawns().NetworkObjectId;
-            var here = Arrived(id);
-            World.Send(host, "minetro.MoreMonsters.Marks", $"{id}:5,{id + 1}:5");
+            var first = HostSpawns().NetworkObjectId;   // once it is here, the host hears this player
+            Arrived(first);
+            World.Send(host, "minetro.MoreMonsters.Marks", $"{first + 1}:5,{first + 2}:5");   // before those two come
+            var here = Arrived(HostSpawns().NetworkObjectId);
             Assert.True(World.Until(() => World.Figure(here) != null));
             Assert.Equal("MoreMonsters.Wraith", World.Figure(here).name);
 
