@@ -10,18 +10,16 @@ namespace MoreMonsters.Example;
 public static class Game
 {
     /// like BepInEx's loader: the plug-in with its log and its config in that folder, then Load().
-    public static Plugin LoadPlugin(string configFolder)
+    public static void LoadPlugin(string configFolder)
     {
         Paths.ConfigPath = configFolder;
-        var plugin = new Plugin();
-        plugin.Load();
-        return plugin;
+        new Plugin().Load();
     }
 
     /// like the game at start-up: the shaders it draws with, the network, a prefab for each enemy type, the spawner and this player.
-    public static (NetworkManager Network, EnemySpawner Spawner, GameplayPlayer Player) Setup(bool shaders = true)
+    public static (NetworkManager Network, EnemySpawner Spawner, GameplayPlayer Player) Setup()
     {
-        if (shaders) foreach (var name in new[] { "Universal Render Pipeline/Lit", "Universal Render Pipeline/Unlit", "Sprites/Default" }) new Shader(name);
+        foreach (var name in new[] { "Universal Render Pipeline/Lit", "Universal Render Pipeline/Unlit", "Sprites/Default" }) new Shader(name);
         var nm = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         var spawner = new GameObject("EnemySpawner").AddComponent<EnemySpawner>();
         foreach (var type in Enum.GetValues<EnemyType>())

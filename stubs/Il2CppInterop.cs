@@ -31,7 +31,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         internal Il2CppArrayBase(T[] items) => this.items = items;
         public int Length => items.Length;
         public T this[int i] { get => items[i]; set => items[i] = value; }
-        internal T[] ToArray() => (T[])items.Clone();
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
