@@ -28,7 +28,7 @@ internal static partial class HostConfig
     static bool overriding;
     static bool heardFromHost;
     static bool warnedMissing;
-    static bool savedFlag;
+    static bool ownSaveOnConfigSet;
 
     internal static bool FromHost => overriding && heardFromHost;
 
@@ -135,7 +135,7 @@ internal static partial class HostConfig
     static void Begin()
     {
         overriding = true; heardFromHost = false; warnedMissing = false; lastApplied = null;
-        savedFlag = cfg.SaveOnConfigSet;
+        ownSaveOnConfigSet = cfg.SaveOnConfigSet;
         cfg.SaveOnConfigSet = false;               // Set() mustn't touch the joiner's file
     }
 
@@ -184,7 +184,7 @@ internal static partial class HostConfig
         }
         originals.Clear();
         overriding = false; heardFromHost = false; lastApplied = null;
-        cfg.SaveOnConfigSet = savedFlag;
+        cfg.SaveOnConfigSet = ownSaveOnConfigSet;
         try { cfg.Save(); } catch { }
         Plugin.Log.LogInfo("Left the game; back to this computer's own settings.");
     }

@@ -217,13 +217,13 @@ internal static partial class Monsters
         var picks = Defs.All.FindAll(d => d.InWaves);
         if (picks.Count == 0) return;
         var def = picks[debugNext++ % picks.Count];
-        var s2 = Spawner();
-        var prefab = s2 != null ? BasePrefab(s2, def) : null;
+        var spawner = Spawner();
+        var prefab = spawner != null ? BasePrefab(spawner, def) : null;
         if (prefab == null) { Plugin.Log.LogWarning($"MoreMonsters: no run (or no enemy to build on) right now."); return; }
         Vector3 from = Vector3.zero;
         foreach (var gp in UnityEngine.Object.FindObjectsOfType<GameplayPlayer>()) { if (gp != null && gp.IsOwner) { from = gp.transform.position; break; } }
         var a = UnityEngine.Random.insideUnitCircle.normalized * 7f;
-        SpawnOne(s2, prefab, from + new Vector3(a.x, 0f, a.y), def);
+        SpawnOne(spawner, prefab, from + new Vector3(a.x, 0f, a.y), def);
         Plugin.Log.LogInfo($"Spawned a {def.Name} (debug key).");
     }
 

@@ -18,9 +18,9 @@ public class Plugin : BasePlugin
     public override void Load()
     {
         Log = base.Log;
-        var host = new System.Collections.Generic.Dictionary<string, string>();
-        foreach (var d in Defs.All) if (d.InWaves) host[d.Name + ".Enabled"] = "false";
-        HostConfig.Init(this, Guid, new[] { "Debug.SpawnKey" }, host);
+        var offWithoutHost = new System.Collections.Generic.Dictionary<string, string>();
+        foreach (var d in Defs.All) if (d.InWaves) offWithoutHost[d.Name + ".Enabled"] = "false";
+        HostConfig.Init(this, Guid, new[] { "Debug.SpawnKey" }, offWithoutHost);
         Defs.Bind(Config);
         ZanneSplits = Config.Bind("Zanne", "SplitsInto", 3, new ConfigDescription("Small Zannes that pop out when she dies (0 = none). Their stats are under [ZanneSmall].",
             new AcceptableValueRange<int>(0, 8)));

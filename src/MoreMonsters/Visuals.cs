@@ -85,7 +85,7 @@ internal static class Visuals
 
     // When there are many figures, each is posed only every other frame, and only while it is
     // visible (see Animate). With few of them everyone is posed every frame.
-    private static int Busy;
+    private static int figures;
     private static int nextSlot;
     private static float nextPlayerScan;
     private static readonly List<Transform> players = new();
@@ -488,7 +488,7 @@ internal static class Visuals
     {
         if (views.Count == 0 && corpses.Count == 0) return;
         frameNo++;
-        Busy = views.Count + corpses.Count;
+        figures = views.Count + corpses.Count;
         float now = Time.time;
         float dt = Mathf.Max(Time.deltaTime, 0.0001f);
         ScanPlayers(now);
@@ -554,12 +554,12 @@ internal static class Visuals
 
         if (v.OneShot && v.CurT < v.Cur.Length) return; // mid one-shot animation
 
-        float want = v.Def.Ranged ? 13f : 0.9f + w * 0.7f;
+        float reach = v.Def.Ranged ? 13f : 0.9f + w * 0.7f;
         if (model.Attack != null && now >= v.NextAttack)
         {
             if (!v.Def.Ranged || v.Speed < 1.2f)
             {
-                if (NearestPlayer(pos) <= want)
+                if (NearestPlayer(pos) <= reach)
                 {
                     v.NextAttack = now + (v.Def.Ranged ? UnityEngine.Random.Range(2.2f, 3.2f) : UnityEngine.Random.Range(1.2f, 1.8f));
                     Play(v, Act.Attack, model.Attack, true, 0.10f);
@@ -599,7 +599,7 @@ internal static class Visuals
         if (a < 1f) v.PrevT += dt; else v.Prev = null;
 
         // With many figures around, each is posed only every other frame, and only while visible.
-        bool doPose = v.Posed == 0 || Busy <= 10 || ((frameNo ^ v.Slot) & 1) == 0;
+        bool doPose = v.Posed == 0 || figures <= 10 || ((frameNo ^ v.Slot) & 1) == 0;
         if (doPose && v.Posed > 0)
         {
             try { doPose = v.Renderer.isVisible; } catch { }
