@@ -17,7 +17,7 @@ namespace MoreMonsters;
 [HarmonyPatch]
 internal static partial class Monsters
 {
-    private const string MessageName = "minetro.MoreMonsters.Marks";
+    private const string MessageName = Plugin.Guid + ".Marks";
 
     // spawned ids that should be a kind other than plain Crabling -> kind (host keeps; clients get the list)
     private static readonly Dictionary<ulong, MonsterDef> marked = new();
@@ -219,7 +219,7 @@ internal static partial class Monsters
         var def = picks[debugNext++ % picks.Count];
         var spawner = Spawner();
         var prefab = spawner != null ? BasePrefab(spawner, def) : null;
-        if (prefab == null) { Plugin.Log.LogWarning($"MoreMonsters: no run (or no enemy to build on) right now."); return; }
+        if (prefab == null) { Plugin.Log.LogWarning("MoreMonsters: no run (or no enemy to build on) right now."); return; }
         Vector3 from = Vector3.zero;
         foreach (var gp in UnityEngine.Object.FindObjectsOfType<GameplayPlayer>()) { if (gp != null && gp.IsOwner) { from = gp.transform.position; break; } }
         var a = UnityEngine.Random.insideUnitCircle.normalized * 7f;
