@@ -11,10 +11,10 @@ using Object = UnityEngine.Object;
 
 namespace MoreMonsters.Tests;
 
-public class JobTests
+public class MoreMonstersTests
 {
     // the game and the plug-in come up before the first test touches them
-    public JobTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(World).TypeHandle);
+    public MoreMonstersTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(World).TypeHandle);
 
     static Enemy[] Enemies() => Object.FindObjectsOfType<Enemy>().ToArray();
 
